@@ -1,0 +1,101 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace NanothrusterGui
+{
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_EncoderPosition_struct
+    {
+        public Int16 encoderPosition1;
+        public Int16 encoderPosition2;
+        public Int16 encoderPosition3;
+        public Int16 encoderPosition4;
+    }
+
+    public struct HNnanoThruster_FireFullConfig_struct
+    {
+        public byte triggerTableNumberElements;
+        public HNnanoThruster_TrigTableStr[] triggerTable;
+        public HNnanoThruster_TrigConfStr triggerConfig;
+
+        public byte switchTableNumberElements;
+        public HNnanoThruster_SwitchTableStr[] switchTable;
+        public HNnanoThruster_SwitchConfStr switchConfig;
+
+        public HNnanoThruster_PpuConfigStr ppuConfig;
+        public HNnanoThruster_MeasurementConfStr measurementsConfig;
+    }
+
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_MeasurementStatus_struct
+    {
+        public byte busy;
+        public ushort numElementsRaw;
+        public ushort numElementsStats;
+    };
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_PersistentTriggerCounters_struct
+    {
+        public UInt32 totalTriggerCount;
+        public UInt32 thruster1Count;
+        public UInt32 thruster2Count;
+        public UInt32 thruster3Count;
+        public UInt32 thruster4Count;
+    }
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_Runtime_struct
+    {
+        public UInt32 runtime;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_StatsFIFO_struct
+    {
+        private byte thrusterIndex;
+        private UInt16 sampleCount;    // Sample count since last trigger minus discard samples
+        private UInt16 peakVoltage;    // Highest voltage reading during ignition
+        private UInt16 averageVoltage; // Average voltage during ignition
+        private UInt16 peakCurrent;
+        private UInt16 averageCurrent;   // Average Current during ignition
+    }
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_SwitchStatus_struct
+    {
+        public byte busy; // status of ongoing ignition sequence
+        public byte currentPointer;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_Tlmtry_struct
+    {
+        public HNnanoThruster_Runtime_struct runTime;
+        public HNnanoThruster_OnboardTelemetry_struct onboardTlmtry;
+        public HNnanoThruster_TriggerStatus_struct trigStat;
+        public HNnanoThruster_SwitchStatus_struct switchStat;
+        public HNnanoThruster_PPU_Status_struct ppuStat;
+        public HNnanoThruster_MeasurementStatus_struct measurementsStat;
+        public HNnanoThruster_TriggerCounters_struct trigCounter;
+        public HNnanoThruster_PersistentTriggerCounters_struct persistTrigCounter;
+        public HNnanoThruster_EncoderPosition_struct encoderPosition;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_TriggerCounters_struct
+    {
+        public UInt32 totalTriggerCount;     // Total number of thruster triggers
+        public UInt16 thruster1Count;        // Thruster1 trigger count
+        public UInt16 thruster2Count;        // Thruster2 trigger count
+        public UInt16 thruster3Count;        // Thruster3 trigger count
+        public UInt16 thruster4Count;        // Thruster4 trigger count
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_TriggerStatus_struct
+    {
+        public byte busy; // status of ongoing ignition sequence
+        public byte currentPointer;  //position in table execution
+        public UInt16 remainingLoops; // Remaining loop count of the ongoing sequence execution
+    }
+}
