@@ -28,12 +28,28 @@ namespace NanothrusterGui
 
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_MeasurementConfStr
+    {
+        public byte controlBits;
+        public UInt16 pulseThreshold;
+        public byte sampleRate;
+        public byte captureSelect;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_MeasurementStatus_struct
     {
         public byte busy;
         public ushort numElementsRaw;
         public ushort numElementsStats;
     };
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_OnboardTelemetry_struct
+    {
+        [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
+        public UInt16[] onboardTlm; // Raw ADC words, see ConvertOnboardTlm
+    }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_PersistentTriggerCounters_struct
@@ -44,6 +60,20 @@ namespace NanothrusterGui
         public UInt32 thruster3Count;
         public UInt32 thruster4Count;
     }
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_PPU_Status_struct
+    {
+        public byte overCurrent;
+        public UInt16 dcdcVoltage;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_PpuConfigStr
+    {
+        public byte controlBits;
+        public UInt16 dcdcSetpoint;
+    }
+
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_Runtime_struct
     {
@@ -61,10 +91,23 @@ namespace NanothrusterGui
         private UInt16 averageCurrent;   // Average Current during ignition
     }
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_SwitchConfStr
+    {
+        public byte startPointer;
+        public byte stopPointer;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_SwitchStatus_struct
     {
         public byte busy; // status of ongoing ignition sequence
         public byte currentPointer;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_SwitchTableStr
+    {
+        public UInt32 switchWord;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -79,6 +122,20 @@ namespace NanothrusterGui
         public HNnanoThruster_TriggerCounters_struct trigCounter;
         public HNnanoThruster_PersistentTriggerCounters_struct persistTrigCounter;
         public HNnanoThruster_EncoderPosition_struct encoderPosition;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_TrigConfStr
+    {
+        public byte startPointer;
+        public byte stopPointer;
+        public UInt16 loops;
+    }
+
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
+    public struct HNnanoThruster_TrigTableStr
+    {
+        public UInt32 triggerWord;
     }
 
     [StructLayout(LayoutKind.Sequential, Pack = 1)]

@@ -22,7 +22,7 @@ namespace SoldaFen
             set { }
         }
 
-        readonly UInt16[] Crc16LookupTable = HashFunction.GenerateCrc16LookupTable(0x8408);
+        readonly UInt16[] Crc16LookupTable = HashFunction.GenerateCrc16LookupTable(0x8408, false);
 
         public ControlUnitCommsInterface()
         {
@@ -85,7 +85,7 @@ namespace SoldaFen
             if (length < 0)
                 length = data.Count() - offset;
 
-            return HashFunction.CalculateCrc16(data, offset, length, Crc16LookupTable);
+            return HashFunction.CalculateCrc16(data, offset, length, Crc16LookupTable, false, 0xFFFF);
         }
 
         bool SendSerialPacket(byte[] buffer, int offset, int count)
