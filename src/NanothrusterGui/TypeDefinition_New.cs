@@ -83,12 +83,12 @@ namespace NanothrusterGui
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_StatsFIFO_struct
     {
-        private byte thrusterIndex;
-        private UInt16 sampleCount;    // Sample count since last trigger minus discard samples
-        private UInt16 peakVoltage;    // Highest voltage reading during ignition
-        private UInt16 averageVoltage; // Average voltage during ignition
-        private UInt16 peakCurrent;
-        private UInt16 averageCurrent;   // Average Current during ignition
+        public byte thrusterIndex;
+        public UInt16 sampleCount;    // Sample count since last trigger minus discard samples
+        public UInt16 peakVoltage;    // Highest voltage reading during ignition
+        public UInt16 averageVoltage; // Average voltage during ignition
+        public UInt16 peakCurrent;
+        public UInt16 averageCurrent;   // Average Current during ignition
     }
     [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct HNnanoThruster_SwitchConfStr

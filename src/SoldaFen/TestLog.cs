@@ -24,7 +24,7 @@ namespace SoldaFen
             {
                 for (int i = newLine? 0:1; i < lines.Length; i++) if (lines[i] != "") lines[i] = new string(' ', IndentSize * IndentLevel) + lines[i];
                 newLine = message.EndsWith(Environment.NewLine);
-                Listeners(string.Join(Environment.NewLine, lines));
+                Listeners?.Invoke(string.Join(Environment.NewLine, lines));
             }
         }
         public static void WriteLine(string message)
