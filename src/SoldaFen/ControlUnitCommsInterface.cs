@@ -311,7 +311,7 @@ namespace SoldaFen
 
             // Format the telecommand
             buffer.Add((byte)CommsAddress.NanoThruster);
-            buffer.Add((byte)0x00);
+            buffer.Add(0x00);
             buffer.Add((byte)CommandCodes.Telecommand);
             buffer.Add((byte)address);
             buffer.AddRange(data.Skip(offset).Take(count));
@@ -333,7 +333,7 @@ namespace SoldaFen
         {
             List<byte> buffer = new List<byte>();
             buffer.Add((byte)CommsAddress.NanoThruster);
-            buffer.Add((byte)0x00);
+            buffer.Add(0x00);
             buffer.Add((byte)CommandCodes.Telemetry);
             buffer.Add((byte)address);
             if (data != null)

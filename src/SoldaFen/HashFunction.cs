@@ -75,7 +75,7 @@ namespace SoldaFen
             {
                 if (msbitFirst)
                 {
-                    crc = ((crc & 0xFF) << 8) ^ (int)(lookupTable[((crc >> 8) ^ (data[i] & 0xFF))]);
+                    crc = ((crc & 0xFF) << 8) ^ lookupTable[((crc >> 8) ^ (data[i] & 0xFF))];
                 }
                 else
                 {
