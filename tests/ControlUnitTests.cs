@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The device jobs, through ControlUnitCommsInterface against the control unit's stand-in
+    /// The unit's telecommands and telemetry, through ControlUnitCommsInterface against its stand-in
     /// </summary>
     public class ControlUnitTests
     {
